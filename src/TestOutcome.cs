@@ -1,0 +1,9 @@
+using System.Net.Sockets;
+using System.Security.Cryptography;
+
+namespace KannelClient;
+
+/// <summary>
+/// Positional record, so equality compares all four values, Response included.
+/// </summary>
+public sealed record TestOutcome(string Name, bool Passed, string Detail, KannelResponse Response);
