@@ -2,7 +2,8 @@
 # Starts the real gateway that the checks run against: Debian's kannel package, bearerbox and then
 # smsbox, with stubs/kannel.conf, on 127.0.0.1 only and in the background. Installs the package
 # when it is missing, and returns once sendsms answers on port 13013. Logs go to
-# ${TMPDIR:-/tmp}/kannel-bearerbox.log and kannel-smsbox.log; `pkill smsbox; pkill bearerbox` stops it.
+# ${TMPDIR:-/tmp}/kannel-bearerbox.log and kannel-smsbox.log; `pkill smsbox; pkill bearerbox`
+# stops it.
 set -euo pipefail
 conf="$(cd "$(dirname "$0")" && pwd)/kannel.conf"
 logs="${TMPDIR:-/tmp}"
