@@ -189,7 +189,7 @@ public class KannelTestsTests
 
         var outcome = await Run(client, 1);
 
-        Assert.Equal((passed, detail, status), (outcome.Passed, outcome.Detail, outcome.Response.StatusCode));
+        Assert.Equal((passed, detail, status), (outcome.Passed, outcome.Detail, outcome.Response!.StatusCode));
     }
 
     [Theory]
