@@ -189,7 +189,7 @@ public sealed class KannelClient
             path = "/" + path;
         }
 
-        var uriBuilder = new System.Text.StringBuilder(path);
+        var uriBuilder = new StringBuilder(path);
         if (!string.IsNullOrEmpty(query))
         {
             uriBuilder.Append(query);
