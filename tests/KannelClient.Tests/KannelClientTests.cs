@@ -1,5 +1,4 @@
 using System.Net;
-using System.Text;
 using Xunit;
 using static KannelClient.Tests.RecordingHandler;
 
